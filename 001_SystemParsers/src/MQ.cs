@@ -183,7 +183,7 @@ namespace System.Parsers
         private void Parse(ref string code, ref int pos, ref M block)
         {
             // Bit 0x01 means an operand has been read. Bit 0x02 means an operator followed it.
-            // ParseNumber uses this to tell a binary minus from a sign.
+            // A '-' right after an operand is subtraction, and any other '-' is a sign.
             int state = 0;
 
             while (code.Length > pos)
@@ -203,13 +203,14 @@ namespace System.Parsers
                     M m = M.AsChild(ref block);
                     block.Add((byte)(block.count - 1));
                     Parse(ref code, ref pos, ref block.children[block.count - 1]);
+                    state = (state | 0x01) & ~0x02;
                 }
                 else if (chr == ')')
                 {
                     pos++;
                     return;
                 }
-                else if (chr == '-' || Char.IsNumber(chr))
+                else if ((chr == '-' && (state & 0x03) != 0x01) || Char.IsNumber(chr))
                 {
                     double val = ParseNumber(ref code, ref pos, ref block, ref state);
                     M m = M.AsValue(ref block, val);
@@ -320,15 +321,6 @@ namespace System.Parsers
 
             if (IsEOF(ref code, pos))
                 throw new MQParseException("Expected a number but reached the end of the formula.");
-
-            // An operand was read with no operator after it, so this '-' is subtraction and not a
-            // sign. In "3-2", SUB is emitted and 2 is parsed as positive.
-            if ((state & 0x03) == 0x01)
-            {
-                block.Add(SUB);
-                neg = false;
-                state |= 0x02;
-            }
 
             int length = 0;
             // The digits after the point are accumulated into value like whole digits, and factor
@@ -455,13 +447,15 @@ namespace System.Parsers
                         block.children[block.data[j + 1]].value = v;
                         link++;
 
-                        // This spreads the result leftwards through operands already merged by
-                        // earlier operations. It stops at the first operand that was never
-                        // combined. In "1+2*3" the ADD step is link 2, and it updates both
-                        // operands 1 and 2, which carry link 1, to 7.
+                        // This spreads the result leftwards through the operands already merged
+                        // with the left operand, which all carry its link. It stops at the first
+                        // operand that was never combined or belongs to another group. In
+                        // "1*2+3*4" the ADD step is link 3, and it updates operands 0 and 1, which
+                        // carry link 1, to 14.
+                        int group = block.children[block.data[j - 1]].link;
                         for (int k = block.data[j - 1]; k >= 0; k--)
                         {
-                            if (block.children[k].link == -1) break;
+                            if (block.children[k].link == -1 || block.children[k].link != group) break;
                             if (block.children[k].link < link)
                             {
                                 block.children[k].value = v;
@@ -469,11 +463,12 @@ namespace System.Parsers
                             }
                         }
 
-                        // The same spread runs rightwards, ending at the first uncombined operand
-                        // or at the end of the children.
+                        // The same spread runs rightwards through the right operand's group,
+                        // ending at the first operand outside it or at the end of the children.
+                        group = block.children[block.data[j + 1]].link;
                         for (int k = block.data[j + 1]; block.count > k; k++)
                         {
-                            if (block.children[k].link == -1) break;
+                            if (block.children[k].link == -1 || block.children[k].link != group) break;
                             if (block.children[k].link < link)
                             {
                                 block.children[k].value = v;
