@@ -224,6 +224,7 @@ namespace System.Parsers
                 }
                 else if (chr == ',')
                 {
+                    pos++;
                     return;
                 }
                 else
@@ -278,18 +279,26 @@ namespace System.Parsers
 
             length = 0;
             count = 0;
-            // The loop stops once the character just consumed is ')'. Parse consumes the closing
-            // bracket of the last argument before it returns.
+            // Parse consumes the ',' or ')' that ends an argument, so the loop stops once the
+            // character just consumed is ')'.
             for (; code.Length > pos && pos > 0 && code[pos - 1] != ')'; length++, count++)
             {
+                // Every argument after the first must be preceded by a comma. For "max(1,2)", the
+                // first pass consumes ',' in Parse before the second one parses 2.
+                if (count > 0 && code[pos - 1] != ',')
+                    throw new MQParseException("Expected parameter comma-separator.");
+
                 ParseWhiteSpace(ref code, ref pos);
-                if (IsEOF(ref code, pos) || code[pos] == ')')
+                if (IsEOF(ref code, pos))
                     break;
 
-                // Every argument after the first must be preceded by a comma. For "max(1,2)", the
-                // second pass consumes ',' here before parsing 2.
-                if (count > 0 && code[pos++] != ',')
-                    throw new MQParseException("Expected parameter comma-separator.");
+                // A ')' here closes the call, as in "f()", and is consumed like the one after the
+                // last argument.
+                if (code[pos] == ')')
+                {
+                    pos++;
+                    break;
+                }
 
                 M m = M.AsChild(ref method);
                 Parse(ref code, ref pos, ref m);
@@ -380,7 +389,7 @@ namespace System.Parsers
                 if (fu == null) throw new MQParseException("Attempt to call a function which does not exist (" + block.method.name + ")");
                 // Argument counts are checked only when the call is executed, not while parsing.
                 if (fu.MinimumParams > block.method.count) throw new MQParseException("Not enough parameters supplied to method (" + block.method.name + ")");
-                if (fu.MaximumParams < block.method.count) throw new MQParseException("Too many parameters supplied to method (" + block.method.name + ")");
+                if (fu.MaximumParams != -1 && fu.MaximumParams < block.method.count) throw new MQParseException("Too many parameters supplied to method (" + block.method.name + ")");
 
                 MQParameters p = new MQParameters();
                 for (int i = 0; block.method.count > i; i++)
@@ -578,7 +587,8 @@ namespace System.Parsers
         private int minimumParams;
         private string name;
         /// <summary>
-        /// The default count of -1 is used as both the minimum and the maximum.
+        /// The default count of -1 is used as both the minimum and the maximum. A maximum of -1
+        /// means no upper limit.
         /// </summary>
         public MQFunction(string name, MQFunctionHandler callback) : this(name, callback, -1) { }
         public MQFunction(string name, MQFunctionHandler callback, int parameters) : this(name, callback, parameters, parameters) { }
