@@ -384,8 +384,8 @@ namespace System.Parsers
             {
                 double _value = 0;
                 string method = block.method.name;
-                // Names are compared ignoring case under the current culture.
-                MQFunction fu = Functions.FirstOrDefault(f => f.Name.Equals(method, StringComparison.CurrentCultureIgnoreCase));
+                // Names are compared ignoring case the same way under every culture.
+                MQFunction fu = Functions.FirstOrDefault(f => f.Name.Equals(method, StringComparison.OrdinalIgnoreCase));
                 if (fu == null) throw new MQParseException("Attempt to call a function which does not exist (" + block.method.name + ")");
                 // Argument counts are checked only when the call is executed, not while parsing.
                 if (fu.MinimumParams > block.method.count) throw new MQParseException("Not enough parameters supplied to method (" + block.method.name + ")");
@@ -430,6 +430,9 @@ namespace System.Parsers
                     {
                         // Only operators of the current priority are applied in this pass.
                         if (block.data[j] != priorities[i]) continue;
+                        // An operator that ends the formula or its block has no right operand.
+                        if (block.length == j + 1)
+                            throw new MQParseException("Expected a number after the last operator.");
                         var l = block.children[block.data[j - 1]].value;
                         var r = block.children[block.data[j + 1]].value;
                         var v = 0d;
