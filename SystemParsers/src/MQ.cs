@@ -6,7 +6,7 @@ using System.Linq;
 namespace System.Parsers
 {
     /// <summary>
-    /// Evaluates a formula in two passes. Parse builds a tree of M nodes and Execute reduces it to
+    /// Evaluates a formula in two passes. Parse builds a tree of nodes and Execute reduces it to
     /// a single double. Each call to Calculate builds a new tree, and Execute clears nodes as it
     /// consumes them.
     /// </summary>
@@ -17,12 +17,12 @@ namespace System.Parsers
         /// and so on. Operands sit at even positions and operators at odd ones. Child indices are
         /// stored as bytes. A function node carries its name and argument subtrees in method.
         /// </summary>
-        private struct M
+        private struct Node
         {
             public int length;
             public byte[] data;
             public int count;
-            public M[] children;
+            public Node[] children;
             public double value;
             /// <summary>
             /// A link of -1 means the operand has not yet been combined by any operator. Execute
@@ -30,13 +30,13 @@ namespace System.Parsers
             /// chains of operands.
             /// </summary>
             public int link;
-            public Mi method;
+            public Method method;
 
-            public M(double value)
+            public Node(double value)
                 : this(0, null, 0, null, value, -1)
             { }
 
-            public M(int length, byte[] data, int count, M[] children, double value, int link)
+            public Node(int length, byte[] data, int count, Node[] children, double value, int link)
             {
                 this.length = length;
                 this.data = data;
@@ -45,7 +45,7 @@ namespace System.Parsers
                 this.value = value;
                 this.link = link;
 
-                this.method = new Mi(null);
+                this.method = new Method(null);
             }
 
             public void Add(byte next)
@@ -59,52 +59,52 @@ namespace System.Parsers
             }
 
             /// <summary>
-            /// M is a struct, so the returned node is a copy. Any later change must go through
+            /// Node is a struct, so the returned node is a copy. Any later change must go through
             /// parent.children[parent.count - 1] to reach the stored node.
             /// </summary>
-            public static M AsValue(ref M parent, double value)
+            public static Node AsValue(ref Node parent, double value)
             {
-                M s = new M(value);
+                Node node = new Node(value);
                 if (parent.count == parent.children.Length)
                     Array.Resize(ref parent.children, parent.count * 2);
-                parent.children[parent.count++] = s;
-                return s;
+                parent.children[parent.count++] = node;
+                return node;
             }
 
-            public static M AsChild(ref M parent)
+            public static Node AsChild(ref Node parent)
             {
-                M s = new M(0d);
-                s.children = new M[16];
-                s.data = new byte[64];
+                Node node = new Node(0d);
+                node.children = new Node[16];
+                node.data = new byte[64];
                 if (parent.count == parent.children.Length)
                     Array.Resize(ref parent.children, parent.count * 2);
-                parent.children[parent.count++] = s;
-                return s;
+                parent.children[parent.count++] = node;
+                return node;
             }
 
-            public static M AsMethod(ref M parent, string name, M[] parameters)
+            public static Node AsMethod(ref Node parent, string name, Node[] parameters)
             {
-                M s = new M(0);
-                s.method = new Mi(name, parameters);
-                s.children = new M[16];
+                Node node = new Node(0);
+                node.method = new Method(name, parameters);
+                node.children = new Node[16];
                 if (parent.count == parent.children.Length)
                     Array.Resize(ref parent.children, parent.count * 2);
-                parent.children[parent.count++] = s;
-                return s;
+                parent.children[parent.count++] = node;
+                return node;
             }
         }
 
-        private struct Mi
+        private struct Method
         {
             public string name;
             public int count;
-            public M[] parameters;
+            public Node[] parameters;
 
-            public Mi(string name)
+            public Method(string name)
                 : this(name, null)
             { }
 
-            public Mi(string name, M[] parameters)
+            public Method(string name, Node[] parameters)
             {
                 this.name = name;
                 this.count = parameters == null ? 0 : parameters.Length;
@@ -167,8 +167,8 @@ namespace System.Parsers
             if (GetCountOf(ref code, '(') != GetCountOf(ref code, ')'))
                 throw new MQParseException("The MQ code block has an unbalanced number of brackets.");
 
-            M block = new M();
-            block.children = new M[16];
+            Node block = new Node();
+            block.children = new Node[16];
             block.data = new byte[64];
 
             int pos = 0;
@@ -180,7 +180,7 @@ namespace System.Parsers
             return value;
         }
 
-        private void Parse(ref string code, ref int pos, ref M block)
+        private void Parse(ref string code, ref int pos, ref Node block)
         {
             // Bit 0x01 means an operand has been read. Bit 0x02 means an operator followed it.
             // A '-' right after an operand is subtraction, and any other '-' is a sign.
@@ -200,7 +200,7 @@ namespace System.Parsers
                     // The child is parsed through its slot in block.children rather than through
                     // m. Since m is a struct copy, changes made through it would not reach the
                     // stored node.
-                    M m = M.AsChild(ref block);
+                    Node m = Node.AsChild(ref block);
                     block.Add((byte)(block.count - 1));
                     Parse(ref code, ref pos, ref block.children[block.count - 1]);
                     state = (state | 0x01) & ~0x02;
@@ -213,7 +213,7 @@ namespace System.Parsers
                 else if ((chr == '-' && (state & 0x03) != 0x01) || Char.IsNumber(chr))
                 {
                     double val = ParseNumber(ref code, ref pos, ref block, ref state);
-                    M m = M.AsValue(ref block, val);
+                    Node m = Node.AsValue(ref block, val);
                     block.Add((byte)(block.count - 1));
                     state = (state | 0x01) & ~0x02;
                 }
@@ -246,7 +246,7 @@ namespace System.Parsers
             }
         }
 
-        private void ParseMethod(ref string code, ref int pos, ref M block, ref int state)
+        private void ParseMethod(ref string code, ref int pos, ref Node block, ref int state)
         {
             ParseWhiteSpace(ref code, ref pos);
 
@@ -274,8 +274,8 @@ namespace System.Parsers
             // Skips the name and its '('.
             pos += length + 1;
 
-            M[] funcParams = new M[4];
-            M method = M.AsMethod(ref block, methodName, null);
+            Node[] funcParams = new Node[4];
+            Node method = Node.AsMethod(ref block, methodName, null);
 
             length = 0;
             count = 0;
@@ -300,15 +300,15 @@ namespace System.Parsers
                     break;
                 }
 
-                M m = M.AsChild(ref method);
+                Node m = Node.AsChild(ref method);
                 Parse(ref code, ref pos, ref m);
                 if (count == funcParams.Length)
-                    Array.Resize<M>(ref funcParams, funcParams.Length * 2);
+                    Array.Resize<Node>(ref funcParams, funcParams.Length * 2);
                 funcParams[count] = m;
             }
 
             // Trims the array to the actual argument count. "f()" gives zero arguments.
-            Array.Resize<M>(ref funcParams, count);
+            Array.Resize<Node>(ref funcParams, count);
 
             // AsMethod stored a copy, so the parameters are written into the node inside
             // block.children.
@@ -317,7 +317,7 @@ namespace System.Parsers
             block.Add((byte)(block.count - 1));
         }
 
-        private double ParseNumber(ref string code, ref int pos, ref M block, ref int state)
+        private double ParseNumber(ref string code, ref int pos, ref Node block, ref int state)
         {
             double value = 0;
 
@@ -375,7 +375,7 @@ namespace System.Parsers
             return pos < 0 || !(code.Length > pos);
         }
 
-        private void Execute(ref M block, ref double value)
+        private void Execute(ref Node block, ref double value)
         {
             if (block.data == null && block.method.name == null)
                 return;
@@ -385,11 +385,11 @@ namespace System.Parsers
                 double _value = 0;
                 string method = block.method.name;
                 // Names are compared ignoring case the same way under every culture.
-                MQFunction fu = Functions.FirstOrDefault(f => f.Name.Equals(method, StringComparison.OrdinalIgnoreCase));
-                if (fu == null) throw new MQParseException("Attempt to call a function which does not exist (" + block.method.name + ")");
+                MQFunction function = Functions.FirstOrDefault(f => f.Name.Equals(method, StringComparison.OrdinalIgnoreCase));
+                if (function == null) throw new MQParseException("Attempt to call a function which does not exist (" + block.method.name + ")");
                 // Argument counts are checked only when the call is executed, not while parsing.
-                if (fu.MinimumParams > block.method.count) throw new MQParseException("Not enough parameters supplied to method (" + block.method.name + ")");
-                if (fu.MaximumParams != -1 && fu.MaximumParams < block.method.count) throw new MQParseException("Too many parameters supplied to method (" + block.method.name + ")");
+                if (function.MinimumParams > block.method.count) throw new MQParseException("Not enough parameters supplied to method (" + block.method.name + ")");
+                if (function.MaximumParams != -1 && function.MaximumParams < block.method.count) throw new MQParseException("Too many parameters supplied to method (" + block.method.name + ")");
 
                 MQParameters p = new MQParameters();
                 for (int i = 0; block.method.count > i; i++)
@@ -399,8 +399,8 @@ namespace System.Parsers
                 }
 
                 // A function with no callback leaves value unchanged from the caller's variable.
-                if (fu.Callback != null)
-                    value = fu.Callback(p);
+                if (function.Callback != null)
+                    value = function.Callback(p);
 
                 // Clean memory leaks caused by extra memory references.
                 block.children = null;
