@@ -197,10 +197,9 @@ namespace System.Parsers
                 {
                     pos++;
 
-                    // The child is parsed through its slot in block.children rather than through
-                    // m. Since m is a struct copy, changes made through it would not reach the
-                    // stored node.
-                    Node m = Node.AsChild(ref block);
+                    // The child is parsed through its slot in block.children, as AsChild returns
+                    // a struct copy that would not carry changes to the stored node.
+                    Node.AsChild(ref block);
                     block.Add((byte)(block.count - 1));
                     Parse(ref code, ref pos, ref block.children[block.count - 1]);
                     state = (state | 0x01) & ~0x02;
@@ -213,7 +212,7 @@ namespace System.Parsers
                 else if ((chr == '-' && (state & 0x03) != 0x01) || Char.IsNumber(chr))
                 {
                     double val = ParseNumber(ref code, ref pos, ref block, ref state);
-                    Node m = Node.AsValue(ref block, val);
+                    Node.AsValue(ref block, val);
                     block.Add((byte)(block.count - 1));
                     state = (state | 0x01) & ~0x02;
                 }
